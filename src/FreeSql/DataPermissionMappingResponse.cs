@@ -1,6 +1,5 @@
 namespace FreeSql;
 
-using CH.Permission.Enums;
 
 /// <summary>
 /// One mapping row per rule: the source table alias and column are filtered against the linked

@@ -1,4 +1,3 @@
-using CH.DTO.FreeSqlUtil;
 using FreeSql.DataAnnotations;
 using FreeSql;
 using Microsoft.AspNetCore.Http;

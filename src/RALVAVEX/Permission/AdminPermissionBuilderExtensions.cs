@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using RALVAVEX.Cache;
 using RALVAVEX.DbConnectionString;
 using RALVAVEX.FreesqlContext;
 using RALVAVEX.Permission.CacheDBContent;
@@ -20,6 +21,10 @@ namespace RALVAVEX.Permission
         {
             services.AddScoped<IAdminPermissionProxy, AdminPermissionProxy>();
             services.AddScoped<IOHLPermissionService, AdminPermissionComposite>();
+            services.AddScoped<IHotCacheRepository, HotCacheRepository>();
+            services.AddSingleton<ICacheManager, RedisCacheManager>();
+            services.AddHttpContextAccessor();
+            services.AddMemoryCache();
 
             // Building a provider here only reads IConfiguration; it is a separate container from
             // the one the app later builds, so services resolved from it are not shared.

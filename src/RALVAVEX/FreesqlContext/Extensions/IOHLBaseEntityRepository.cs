@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using RALVAVEX.FreesqlContext.Models;
 using FreeSql;
 using System.Linq.Expressions;
-using RALVAVEX.Infrastructure.CusAttribute;
 
 namespace RALVAVEX.FreesqlContext.Extensions
 {

@@ -34,6 +34,12 @@ namespace RALVAVEX.FreesqlContext.Extensions
             _httpContextAccessor = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IHttpContextAccessor>();
             _permissionService = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Web.Core.Permission.IOHLPermissionService>();
             _memoryCache = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IMemoryCache>();
+            _cacheManager = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Cache.ICacheManager>();
+            _configuration = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<Microsoft.Extensions.Configuration.IConfiguration>();
+            _adminPermissionProxy = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Permission.Proxy.IAdminPermissionProxy>();
+            _httpContextAccessor = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IHttpContextAccessor>();
+            _permissionService = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Web.Core.Permission.IOHLPermissionService>();
+            _memoryCache = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IMemoryCache>();
         }
         public async Task<bool> UpdateColumnsAsync(object setDto, System.Linq.Expressions.Expression<Func<TEntity, bool>> expression)
         {
@@ -282,7 +288,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
             {
                 return await _cacheManager.GetAsync(key, async () =>
                 {
-                    var sql = @"SELECT id WarehouseId, code WarehouseCode,name WarehouseName, full_address FullAddress,warehouse_type WarehouseType
+                    var sql = @"SELECT id WarehouseId, code WarehouseCode,name WarehouseName, country_code WarehouseCountryCode, full_address FullAddress,warehouse_type WarehouseType
                         from  public.cfg_warehouse where id =@warehouseId and  is_delete='f'";
 
                     return (await _fsql.Ado.QueryAsync<RALVAVEX.DTO.Models.ServiceModel.RALVAVEXWarehouseServiceModel>(sql, new { warehouseId })).FirstOrDefault();
@@ -340,7 +346,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
             return await _memoryCache.GetOrCreateAsync(key, async c =>
             {
                 var warehouse = await GetWarehouseInfoAsync(warehouseId.Value);
-                return warehouse?.WarehouseCode ?? "-";
+                return warehouse?.WarehouseCountryCode ?? "-";
             });
         }
 

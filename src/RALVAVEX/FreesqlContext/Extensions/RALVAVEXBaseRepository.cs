@@ -296,7 +296,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       {
         return await _cacheManager.GetAsync(key, async () =>
         {
-          var sql = @"SELECT id WarehouseId, code WarehouseCode,name WarehouseName, full_address FullAddress,warehouse_type WarehouseType
+          var sql = @"SELECT id WarehouseId, code WarehouseCode,name WarehouseName, country_code WarehouseCountryCode, full_address FullAddress,warehouse_type WarehouseType
                         from  public.cfg_warehouse where id =@warehouseId and  is_delete='f'";
           return (await _fsql.Ado.QueryAsync<RALVAVEXWarehouseServiceModel>(sql, new { warehouseId })).FirstOrDefault();
         }, new Random().Next(5, 10), "", false);
@@ -355,7 +355,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       return await _memoryCache.GetOrCreateAsync(key, async c =>
       {
         var warehouseInfo = await GetWarehouseInfoAsync(warehouseId.Value);
-        return warehouseInfo?.WarehouseCode ?? "-";
+        return warehouseInfo?.WarehouseCountryCode ?? "-";
       });
     }
     protected async Task<string> GetWarehouseNameAsync(long? warehouseId)

@@ -1,6 +1,5 @@
 using FreeSql.DataAnnotations;
 using Newtonsoft.Json;
-using RALVAVEX.Domain.Entities;
 using RALVAVEX.FreesqlContext;
 
 namespace RALVAVEX.Permission.DataPermission

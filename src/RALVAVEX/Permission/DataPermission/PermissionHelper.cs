@@ -1,7 +1,6 @@
 using FreeSql;
 using FreeSql.DataAnnotations;
 using Newtonsoft.Json;
-using RALVAVEX.Domain.Entities;
 using RALVAVEX.FreesqlContext;
 using System;
 using System.Linq;

@@ -1,6 +1,5 @@
 using RALVAVEX.Cache;
 using RALVAVEX.DTO.Models;
-using RALVAVEX.Infrastructure.Enum;
 using RALVAVEX.Permission.DataPermission;
 using RALVAVEX.Permission.Models;
 using RALVAVEX.Root.Http.Base;
