@@ -70,21 +70,21 @@ namespace Security.Tests
         [Fact]
         public async Task GetCurrentUserInfoAsync_reads_memory_then_Redis_then_refreshes()
         {
-            var services = TestHost.SignIn(5);
+            var services = TestHost.SignIn(5, LoginUserTypeEnum.CMS);
             var service = services.GetRequiredService<IOHLPermissionService>();
             var memory = services.GetRequiredService<IMemoryCache>();
-            var redisKey = "Authorize:AllSystem:AuthUser:5:UserId_5";
+            var redisKey = "Authorize:AllSystem:AuthUser:3:UserId_5";
 
             var refreshed = await service.GetCurrentUserInfoAsync();
             Assert.Equal(2, refreshed.DataPermissionUser.CompanyId);
             Assert.True(await TestHost.Redis.KeyExistsAsync(redisKey));
 
-            memory.Remove("Memory:AuthUser:5:UserId_5");
+            memory.Remove("Memory:AuthUser:3:UserId_5");
             await TestHost.Redis.StringSetAsync(redisKey, JsonConvert.SerializeObject(new AuthUser { DataPermissionCompanyIds = new List<long> { 42 } }));
             Assert.Equal(new long[] { 42 }, (await service.GetCurrentUserInfoAsync(5)).DataPermissionCompanyIds);
 
             await TestHost.Redis.StringSetAsync(redisKey, JsonConvert.SerializeObject(new AuthUser { DataPermissionCompanyIds = new List<long> { 43 } }));
-            Assert.Equal(new long[] { 42 }, (await service.GetCurrentUserInfoAsync(5, LoginUserTypeEnum.Pc平台用户)).DataPermissionCompanyIds);
+            Assert.Equal(new long[] { 42 }, (await service.GetCurrentUserInfoAsync(5, LoginUserTypeEnum.CMS)).DataPermissionCompanyIds);
             Assert.Null(await service.GetCurrentUserInfoAsync(0));
         }
 
