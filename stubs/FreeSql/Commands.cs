@@ -35,7 +35,9 @@ namespace FreeSql
                 case UnaryExpression u when u.NodeType == ExpressionType.Convert && IsColumn(u.Operand):
                     return Translate(u.Operand);
                 case MethodCallExpression m when m.Method.Name == "Contains" && m.Method.DeclaringType != typeof(string):
-                    var values = (IEnumerable)Evaluate(m.Object ?? m.Arguments[0]);
+                    var collection = m.Object ?? m.Arguments[0];
+                    // C# 14 passes an array to MemoryExtensions.Contains through an implicit span conversion.
+                    var values = (IEnumerable)Evaluate(collection is MethodCallExpression { Method.Name: "op_Implicit" } span ? span.Arguments[0] : collection);
                     var names = values.Cast<object>().Select(Parameter).ToList();
                     return names.Count == 0 ? "1=0" : $"{Translate(m.Arguments[^1])} IN ({string.Join(",", names)})";
                 case MemberExpression m when IsColumn(m):

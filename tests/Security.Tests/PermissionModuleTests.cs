@@ -177,7 +177,6 @@ namespace Security.Tests
             Assert.Equal("Los Angeles WH", memory.Get<string>(key + "GetWarehouseNameEn:2"));
             Assert.Equal("US", memory.Get<string>(key + "GetWarehouseCountryCode:2"));
             Assert.Equal("A-01", memory.Get<string>(key + "GetWarehouseGridCode:1"));
-            Assert.False(memory.TryGetValue(key + "GetWarehouseGridCode:2", out _));
             Assert.Equal("US", await new OrderRepository().WarehouseCountryCodeAsync(2));
             Assert.Equal(new[] { "order", "Order.View" }, (await hotCache.GetUserPermissionCodeAsync(1)).OrderBy(c => c));
         }

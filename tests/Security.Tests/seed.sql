@@ -52,3 +52,4 @@ INSERT INTO dar_order_group (order_id, auth_company_ids, auth_dept_ids, auth_gro
 SELECT order_id, array_agg(DISTINCT u_company_id), array_agg(DISTINCT u_department_id), array_agg(DISTINCT u_group_id),
        array_agg(DISTINCT u_position_id), array_agg(DISTINCT auid)
 FROM dar_order GROUP BY order_id;
+INSERT INTO dar_order_log SELECT * FROM dar_order WHERE auid = 3;
