@@ -10,21 +10,17 @@ namespace RALVAVEX.FreesqlContext
     }
 
     /// <summary>
-    /// 数据库上下文配置，派生类型即 IFreeSql&lt;T&gt; 的标记
+    /// 数据库上下文配置，派生类型即 IFreeSql&lt;T&gt; 的标记；仅支持PostgreSQL，不做SQL跟踪
     /// </summary>
     public abstract class FreeDBContext
     {
         protected FreeDBContext(DataProvider dataProvider, string connectionString, bool isOpenSqlTrack, int sqlTimeoutMilliseconds)
         {
-            DataProvider = dataProvider;
             ConnectionString = connectionString;
-            IsOpenSqlTrack = isOpenSqlTrack;
             SqlTimeoutMilliseconds = sqlTimeoutMilliseconds;
         }
 
-        public DataProvider DataProvider { get; }
         public string ConnectionString { get; }
-        public bool IsOpenSqlTrack { get; }
         public int SqlTimeoutMilliseconds { get; }
     }
 
