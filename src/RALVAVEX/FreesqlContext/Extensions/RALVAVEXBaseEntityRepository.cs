@@ -34,12 +34,6 @@ namespace RALVAVEX.FreesqlContext.Extensions
             _httpContextAccessor = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IHttpContextAccessor>();
             _permissionService = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Web.Core.Permission.IOHLPermissionService>();
             _memoryCache = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IMemoryCache>();
-            _cacheManager = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Cache.ICacheManager>();
-            _configuration = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<Microsoft.Extensions.Configuration.IConfiguration>();
-            _adminPermissionProxy = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Permission.Proxy.IAdminPermissionProxy>();
-            _httpContextAccessor = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IHttpContextAccessor>();
-            _permissionService = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Web.Core.Permission.IOHLPermissionService>();
-            _memoryCache = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IMemoryCache>();
         }
         public async Task<bool> UpdateColumnsAsync(object setDto, System.Linq.Expressions.Expression<Func<TEntity, bool>> expression)
         {
