@@ -3,6 +3,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using RALVAVEX.DTO.Models;
+using RALVAVEX.FreesqlContext.Extensions;
 using RALVAVEX.Permission.Models;
 using Xunit;
 using PermissionUserInfo = RALVAVEX.FreesqlContext.Extensions.DataPermissionDefaultRepository<Example.Order, long, Example.OrderPermission, long>.PermissionUserInfo;
@@ -105,7 +106,8 @@ namespace Security.Tests
         public async Task Entity_UpdateAsync_keeps_CreatedAt_and_CreatedBy_and_DeleteByExpressionAsync_soft_deletes()
         {
             TestHost.SignIn(1);
-            var repository = new OrderEntityRepository();
+            IOHLBaseEntityRepository<Order> repository = new OrderEntityRepository();
+            IOHLBaseRepository<Order> baseRepository = new OrderRepository();
             var created = new DateTime(2020, 1, 1);
             await TestHost.Fsql.Insert<Order>(new List<Order> { new() { OrderNo = "U-1", CreatedBy = 5, CreatedAt = created }, new() { OrderNo = "U-2", CreatedBy = 5, CreatedAt = created } }).ExecuteAffrowsAsync();
             var names = new[] { "U-1", "U-2" };
@@ -119,7 +121,7 @@ namespace Security.Tests
             Assert.True(await repository.DeleteByExpressionAsync(c => c.Id == orders[0].Id, 9));
 
             var ids = orders.Select(c => c.Id).ToList();
-            var saved = await repository.GetExpressionListAsync(c => ids.Contains(c.Id), c => c);
+            var saved = await baseRepository.GetExpressionListAsync(c => ids.Contains(c.Id), c => c);
             Assert.All(saved, c => Assert.Equal((5L, created), (c.CreatedBy, c.CreatedAt)));
             Assert.Equal(new[] { "U-1x", "U-2x" }, saved.Select(c => c.OrderNo).OrderBy(c => c));
             var deleted = saved.Single(c => c.Id == orders[0].Id);

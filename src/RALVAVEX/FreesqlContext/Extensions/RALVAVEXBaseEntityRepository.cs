@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace RALVAVEX.FreesqlContext.Extensions
 {
-    public abstract class RALVAVEXBaseEntityRepository<TEntity, TKey> : DefaultRepository<TEntity, TKey>
+    public abstract class RALVAVEXBaseEntityRepository<TEntity, TKey> : DefaultRepository<TEntity, TKey>, IOHLBaseEntityRepository<TEntity>
        where TEntity : BaseEntity
     {
         private readonly IFreeSql _fsql;

@@ -26,7 +26,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
   /// <summary>
   /// RALVAVEXBaseRepository
   /// </summary>
-  public abstract class RALVAVEXBaseRepository<TEntity, TKey> : DefaultRepository<TEntity, TKey> where TEntity : class
+  public abstract class RALVAVEXBaseRepository<TEntity, TKey> : DefaultRepository<TEntity, TKey>, IOHLBaseRepository<TEntity> where TEntity : class
   {
     /// <summary>
     /// FSQL
