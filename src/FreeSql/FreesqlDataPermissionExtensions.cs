@@ -139,7 +139,7 @@ namespace FreeSql
                 throw new System.Exception("未获取到当前请求 IHttpContextAccessor");
             }
             var fromBaseCreateJob = accessor.HttpContext.Request.Headers["RALVAVEXBaseClient"];
-            if (!StringValues.IsNullOrEmpty(fromBaseCreateJob) && !fromBaseCreateJob.Equals("0")) return null;
+            if (!StringValues.IsNullOrEmpty(fromBaseCreateJob) && !fromBaseCreateJob.Equals("0") && accessor.HttpContext.User.Identity?.IsAuthenticated != true) return null;
             var userId = premissionUid.HasValue ? premissionUid.Value : accessor.HttpContext.User.Identity.GetUserId<long>();
             if (userId == 0)
             {
@@ -226,6 +226,10 @@ namespace FreeSql
                     {
                         customIdListTemp2 = customIdListTemp2.Select(r => $"'{r.Replace("'", "''")}'").ToList();
                         resultSql = $" {originTableAlias}.{originField} in({string.Join(',', customIdListTemp2)}) ";
+                    }
+                    else
+                    {
+                        resultSql = " 1=0 ";
                     }
                     break;
             }
@@ -339,7 +343,7 @@ namespace FreeSql
                 }
 
 
-                resultSql = $"( {resultSql} or {resultSql2} )";
+                resultSql = datePermData.fieldName.IsEmpty() ? resultSql2 : $"( {resultSql} or {resultSql2} )";
             }
 
 
@@ -1027,12 +1031,12 @@ this ISelect<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11, T12, T13, T14, T15> q
                 sb.AppendLine($@"
             update  {groupPermissionInfo.TableName} set auth_company_ids=a.new_u_company_ids,auth_dept_ids=a.new_u_department_ids,
             auth_group_ids=a.new_u_group_ids,auth_position_ids=a.new_u_position_ids,auth_auid_ids=a.new_auid_ids,updated_time=now()
-             from a where {groupPermissionInfo.FieldName}=a.new_rel_id;");
+             from (select 1) b left join a on true where {groupPermissionInfo.FieldName}=@businessId;");
                 if (list.Count > 1)
                 {
                     await freeSql.Ado.ExecuteNonQueryAsync($" delete from {groupPermissionInfo.TableName} where id in ({string.Join(',', list.Skip(1))});");
                 }
-                await freeSql.Ado.ExecuteNonQueryAsync(sb.ToString());
+                await freeSql.Ado.ExecuteNonQueryAsync(sb.ToString(), new { businessId });
             }
             else
             {

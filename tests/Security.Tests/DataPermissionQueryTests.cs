@@ -56,6 +56,7 @@ namespace Security.Tests
         [InlineData(1, new long[] { 1 })]
         [InlineData(2, new long[] { 1, 2 })]
         [InlineData(3, new long[] { 4 })]
+        [InlineData(4, new long[] { 1, 2 })]
         [InlineData(5, new long[] { 5 })]
         [InlineData(8, new long[] { 3 })]
         public async Task WhereDataPermission_keeps_the_rows_of_the_users_level_through_group_or_original_table(long uid, long[] expected)
@@ -132,12 +133,14 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task BaseClient_header_and_non_PC_users_leave_the_query_unchanged()
+        public async Task BaseClient_header_without_a_signed_in_user_and_non_PC_users_leave_the_query_unchanged()
         {
             var all = await AllAsync();
 
+            TestHost.SignIn(0, baseClientHeader: "1");
+            Assert.Equal(all, await VisibleAsync(q => q.WhereDataPermission("order.view", a => a.Id, premissionUid: 1)));
             TestHost.SignIn(1, baseClientHeader: "1");
-            Assert.Equal(all, await VisibleAsync(q => q.WhereDataPermission("order.view", a => a.Id)));
+            Assert.Equal(new long[] { 1 }, await VisibleAsync(q => q.WhereDataPermission("order.view", a => a.Id)));
             TestHost.SignIn(1, baseClientHeader: "0");
             Assert.Equal(new long[] { 1 }, await VisibleAsync(q => q.WhereDataPermission("order.view", a => a.Id)));
             TestHost.SignIn(1, LoginUserTypeEnum.CMS);
@@ -193,6 +196,10 @@ namespace Security.Tests
                 + "insert into dar_order_group (order_id) values (100)");
             await TestHost.Fsql.SaveGroupPermissionAsync<OrderPermission>(100, 6);
             Assert.Equal(new long[] { 1, 2 }, Assert.Single(await TestHost.Fsql.Ado.QueryAsync<(long, long[])>(summary)).Item2);
+
+            await TestHost.Fsql.Ado.ExecuteNonQueryAsync("update dar_order set auth_end = now() - interval '1 day' where order_id = 100");
+            await TestHost.Fsql.SaveGroupPermissionAsync<OrderPermission>(100, 6);
+            Assert.Null(Assert.Single(await TestHost.Fsql.Ado.QueryAsync<(long, long[])>(summary)).Item2);
         }
     }
 }

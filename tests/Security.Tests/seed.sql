@@ -34,7 +34,7 @@ INSERT INTO sso.account VALUES (1, 0, '{1,2}'), (6, 1, '{1}');
 -- levels: 1 personal, 3 group, 5 department, 7 company, 9 all data
 INSERT INTO sso.user_data_scope (uid, code, level, position_level, custom_ids) VALUES
     (1, 'order.view', 1, NULL, NULL), (2, 'order.view', 3, NULL, NULL), (3, 'order.view', 5, NULL, NULL),
-    (5, 'order.view', 7, NULL, NULL), (7, 'order.view', 9, NULL, NULL), (8, 'order.view', 1, 3, '101'),
+    (4, 'order.view', NULL, 3, '100'), (5, 'order.view', 7, NULL, NULL), (7, 'order.view', 9, NULL, NULL), (8, 'order.view', 1, 3, '101'),
     (8, 'DS:WAREHOUSE', NULL, NULL, '1,2'), (8, 'DS:PORT', NULL, NULL, 'CNSHA'), (8, 'DS:EMPTY', NULL, NULL, NULL);
 INSERT INTO sso.data_scope VALUES ('DS:PORT', 'CNSHA,USLAX'), ('DS:WAREHOUSE', '1,2');
 
