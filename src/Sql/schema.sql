@@ -18,7 +18,8 @@ CREATE TABLE admin_user (
     department_id bigint,
     institution_company_id bigint,
     position bigint,
-    position_category bigint NOT NULL DEFAULT 0
+    position_category bigint NOT NULL DEFAULT 0,
+    is_delete boolean NOT NULL DEFAULT false
 );
 
 CREATE TABLE auth_organize (

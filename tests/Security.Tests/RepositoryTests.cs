@@ -23,11 +23,12 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task InsertPermissionAsync_writes_a_row_per_user_handover_copies_and_the_summary()
+        public async Task InsertPermissionAsync_writes_a_row_per_user_handover_copies_and_the_summary_and_DeletePermissionAsync_rebuilds_it()
         {
             TestHost.SignIn(6);
+            var repository = new OrderRepository();
 
-            Assert.True(await new OrderRepository().InsertPermissionAsync(200, 1, 2, 3, 999));
+            Assert.True(await repository.InsertPermissionAsync(200, 1, 2, 3, 999));
 
             var rows = await PermissionsAsync(200);
             Assert.Equal(new long[] { 1, 2, 3, 9 }, rows.Select(c => c.Auid));
@@ -36,8 +37,13 @@ namespace Security.Tests
             var handover = rows[3];
             Assert.Equal((130L, 11L, 110L), (handover.UPositionId, handover.UDepartmentId, handover.UGroupId));
             Assert.True(handover.AuthEnd < DateTime.Now.AddDays(31));
-            var summary = await TestHost.Fsql.Ado.QueryAsync<string>("select array_to_string(auth_auid_ids, ',') from dar_order_group where order_id = 200");
-            Assert.Equal("1,2,3,9", Assert.Single(summary));
+            const string summary = "select array_to_string(auth_auid_ids, ',') from dar_order_group where order_id = 200";
+            Assert.Equal("1,2,3,9", Assert.Single(await TestHost.Fsql.Ado.QueryAsync<string>(summary)));
+
+            Assert.True(await repository.DeletePermissionAsync(200, 2, 3));
+            Assert.Equal("1,9", Assert.Single(await TestHost.Fsql.Ado.QueryAsync<string>(summary)));
+            Assert.True(await repository.DeletePermissionAsync(200, 1, 9));
+            Assert.Null(Assert.Single(await TestHost.Fsql.Ado.QueryAsync<string>(summary)));
         }
 
         [Fact]
@@ -81,6 +87,10 @@ namespace Security.Tests
             var first = list.Single(c => c.BusinessId == 1);
             Assert.Equal((1L, "销售一组", "销售部", "一号", "zhangsan", "San Zhang"), (first.Uid, first.GroupName, first.DeptName, first.CompanyName, first.UserNameCn, first.UserNameEn));
             Assert.Empty(await new OrderRepository().GetPermissionListByBusinessIdAsync());
+
+            await TestHost.Fsql.Ado.ExecuteNonQueryAsync("insert into dar_order (order_id, auid, u_company_id, auth_end) values (400, 2, 3, '2099-01-01')");
+            var deletedCompany = Assert.Single(await new OrderRepository().GetPermissionListByBusinessIdAsync(400));
+            Assert.Equal((null, "lisi"), (deletedCompany.CompanyName, deletedCompany.UserNameCn));
         }
 
         [Theory]
@@ -141,6 +151,7 @@ namespace Security.Tests
             Assert.Equal((100L, 10L, 1L, 80L), (await repository.GetUserListAsync(2)).Select(c => (c.GroupId.Value, c.DepartmentId.Value, c.CompanyId.Value, c.PositionCategory)).Single());
             Assert.Equal(new long[] { 1 }, (await repository.GetNotLeaveOfficeUsersAsync(1, 4)).Select(c => c.Auid));
             Assert.Equal("zhangsan", await repository.UserNameAsync(1));
+            Assert.Equal("San Zhang", await repository.UserNameAsync(1, false));
             Assert.Equal("-", await repository.UserNameAsync(99));
             Assert.Equal("zhangsan,lisi", await repository.AppendUserNameAsync(1, 2, 99, 1));
             Assert.Equal(new long[] { 1 }, (await repository.AdminUsersAsync(1, 99)).Select(c => c.Uid));
@@ -158,6 +169,7 @@ namespace Security.Tests
             Assert.Equal("一号", (await repository.CompanyAsync(1)).NameCNFS);
             Assert.Equal(new long[] { 1, 2 }, (await repository.CompaniesAsync(1, 2, 1, 3)).Select(c => c.CompanyId));
             Assert.Equal("二号", await repository.CompanyNameAsync(2));
+            Assert.Equal("Company Two", await repository.CompanyNameAsync(2, false));
             Assert.Equal("-", await repository.CompanyNameAsync(3));
             Assert.Equal("SHA1", (await repository.WarehouseAsync(1)).WarehouseCode);
             Assert.Equal(new long[] { 1, 2 }, (await repository.WarehousesAsync(new List<long> { 1, 2, 3 })).Select(c => c.WarehouseId));

@@ -90,12 +90,12 @@ namespace Security.Tests
         Task<List<DataPermissionUserResponse>> GetNotLeaveOfficeUsersAsync(params long[] uids);
         Task<bool> CopyDarDataFromUserAsync(DarAuthUserDataHandoverRequest request);
         Task<bool> DeleteDarDataFromUserAsync(DarAuthUserDataHandoverRequest request);
-        Task<string> UserNameAsync(long? uid);
+        Task<string> UserNameAsync(long? uid, bool isGetCN = true);
         Task<string> AppendUserNameAsync(params long[] uids);
         Task<List<AdminUserServiceModel>> AdminUsersAsync(params long[] uids);
         Task<CompanyInfoServiceModel> CompanyAsync(long companyId);
         Task<List<CompanyInfoServiceModel>> CompaniesAsync(params long[] companyIds);
-        Task<string> CompanyNameAsync(long? companyId);
+        Task<string> CompanyNameAsync(long? companyId, bool isGetCN = true);
         Task<RALVAVEXWarehouseServiceModel> WarehouseAsync(long warehouseId);
         Task<List<RALVAVEXWarehouseServiceModel>> WarehousesAsync(List<long> warehouseIds);
         Task<string> WarehouseCodeAsync(long? warehouseId);
@@ -108,12 +108,12 @@ namespace Security.Tests
     public class OrderRepository : DataPermissionDefaultRepository<Order, long, OrderPermission, long>, IOrderRepository
     {
         public OrderRepository() : base(TestHost.Fsql, null) { }
-        public Task<string> UserNameAsync(long? uid) => GetAdminUserNameAsync(uid);
+        public Task<string> UserNameAsync(long? uid, bool isGetCN = true) => GetAdminUserNameAsync(uid, isGetCN);
         public Task<string> AppendUserNameAsync(params long[] uids) => GetAppendUserNameAsync(uids);
         public Task<List<AdminUserServiceModel>> AdminUsersAsync(params long[] uids) => GetAdminUserAsync(uids);
         public Task<CompanyInfoServiceModel> CompanyAsync(long companyId) => GetCompanyInfoAsync(companyId);
         public Task<List<CompanyInfoServiceModel>> CompaniesAsync(params long[] companyIds) => GetCompanyInfoAsync(companyIds);
-        public Task<string> CompanyNameAsync(long? companyId) => GetCompanyNameAsync(companyId);
+        public Task<string> CompanyNameAsync(long? companyId, bool isGetCN = true) => GetCompanyNameAsync(companyId, isGetCN);
         public Task<RALVAVEXWarehouseServiceModel> WarehouseAsync(long warehouseId) => GetWarehouseInfoAsync(warehouseId);
         public Task<List<RALVAVEXWarehouseServiceModel>> WarehousesAsync(List<long> warehouseIds) => GetWarehouseInfoAsync(warehouseIds);
         public Task<string> WarehouseCodeAsync(long? warehouseId) => GetWarehouseCodeAsync(warehouseId);
@@ -126,12 +126,12 @@ namespace Security.Tests
     public class OrderEntityRepository : RALVAVEXBaseEntityRepository<Order, long>, IOrderRepository
     {
         public OrderEntityRepository() : base(TestHost.Fsql, null) { }
-        public Task<string> UserNameAsync(long? uid) => GetAdminUserNameAsync(uid);
+        public Task<string> UserNameAsync(long? uid, bool isGetCN = true) => GetAdminUserNameAsync(uid, isGetCN);
         public Task<string> AppendUserNameAsync(params long[] uids) => GetAppendUserNameAsync(uids);
         public Task<List<AdminUserServiceModel>> AdminUsersAsync(params long[] uids) => GetAdminUserAsync(uids);
         public Task<CompanyInfoServiceModel> CompanyAsync(long companyId) => GetCompanyInfoAsync(companyId);
         public Task<List<CompanyInfoServiceModel>> CompaniesAsync(params long[] companyIds) => GetCompanyInfoAsync(companyIds);
-        public Task<string> CompanyNameAsync(long? companyId) => GetCompanyNameAsync(companyId);
+        public Task<string> CompanyNameAsync(long? companyId, bool isGetCN = true) => GetCompanyNameAsync(companyId, isGetCN);
         public Task<RALVAVEXWarehouseServiceModel> WarehouseAsync(long warehouseId) => GetWarehouseInfoAsync(warehouseId);
         public Task<List<RALVAVEXWarehouseServiceModel>> WarehousesAsync(List<long> warehouseIds) => GetWarehouseInfoAsync(warehouseIds);
         public Task<string> WarehouseCodeAsync(long? warehouseId) => GetWarehouseCodeAsync(warehouseId);

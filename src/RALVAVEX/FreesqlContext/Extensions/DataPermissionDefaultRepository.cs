@@ -201,7 +201,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
                 sb.AppendLine($@"
             update  {_groupPermissionInfo.TableName} set auth_company_ids=a.new_u_company_ids,auth_dept_ids=a.new_u_department_ids,
             auth_group_ids=a.new_u_group_ids,auth_position_ids=a.new_u_position_ids,auth_auid_ids=a.new_auid_ids,updated_time=now()
-             from a where {_groupPermissionInfo.FieldName}=a.new_rel_id;");
+             from (select 1) b left join a on true where {_groupPermissionInfo.FieldName}=@businessId;");
                 //这里优化合并数据，合并1行，这个只有可能数据库已出现多行情况，那么保存自动合并数据
                 if (ids.Count > 1)
                 {
@@ -301,10 +301,11 @@ is_delete,created_by,created_time,updated_time)
             try
             {
                 var currUserId = _permissionService.GetCurrUserId();
-                // Rows are hard-deleted, and the summary row is not rebuilt here, so it keeps
-                // listing the removed users until the next insert for this business id.
+                // Rows are hard-deleted, then the summary row is rebuilt from what is left.
                 var sql = $"delete from {_permissionInfo.TableName}   where auid in ({string.Join(",", uids)}) and {_permissionInfo.FieldName}=@businessId and is_delete='f'";
-                return await _fsql.Ado.ExecuteNonQueryAsync(sql, new { businessId }) > 0;
+                var n = await _fsql.Ado.ExecuteNonQueryAsync(sql, new { businessId });
+                await SaveGroupPermissionAsync(businessId, currUserId);
+                return n > 0;
             }
             catch (Exception e)
             {
@@ -345,7 +346,7 @@ is_delete,created_by,created_time,updated_time)
                         LEFT JOIN ""public"".auth_organize b on a.u_group_id = b.id  and b.is_delete = 'f'
                         LEFT JOIN ""public"".auth_organize c on a.u_department_id = c.id  and c.is_delete = 'f'
                         LEFT JOIN ""public"".ent_company d on a.u_company_id = d.id  and d.is_delete = 'f'
-                        left join ""public"".admin_user e on a.auid = e.uid and d.is_delete = 'f'
+                        left join ""public"".admin_user e on a.auid = e.uid and e.is_delete = 'f'
 
 ";
             return await _fsql.Ado.QueryAsync<UserDataPermissionInfoResponse>(sql, new { businessIds });

@@ -123,7 +123,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// <returns></returns>
         public long GetCurrUserId()
         {
-            if (_httpContextAccessor.HttpContext?.User?.Identity?.IsAuthenticated == false) return 0;
+            if (_httpContextAccessor.HttpContext?.User?.Identity?.IsAuthenticated != true) return 0;
             return _httpContextAccessor.HttpContext.User.Identity.GetUserId<long>();
         }
 
@@ -189,12 +189,12 @@ namespace RALVAVEX.FreesqlContext.Extensions
             if (uid == null || uid < 1)
                 return "-";
 
-            string key = $"MemoryCache:User:{uid}";
+            string key = $"MemoryCache:User{(isGetCN ? "" : "En")}:{uid}";
             return await _memoryCache.GetOrCreateAsync(key, async key =>
             {
                 var users = await GetUserListAsync();
                 var allUsers = users.FirstOrDefault(c => c.Uid == uid);
-                return allUsers?.UserName ?? "-";
+                return (isGetCN ? allUsers?.UserName : allUsers?.NameEN) ?? "-";
             });
         }
 
@@ -248,7 +248,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
             return await _cacheManager.GetAsync(key, async () =>
             {
                 return (await _fsql.Ado
-                            .QueryAsync<RALVAVEX.DTO.Models.ServiceModel.CompanyInfoServiceModel>("select id  CompanyId ,name_cn nameCN,name_fs NameCNFS,name_fs NameENFS, name_en nameEN,name_fs code from public.ent_company where id=@companyId and is_delete='f'", new { companyId })).FirstOrDefault();
+                            .QueryAsync<RALVAVEX.DTO.Models.ServiceModel.CompanyInfoServiceModel>("select id  CompanyId ,name_cn nameCN,name_fs NameCNFS,name_en NameENFS, name_en nameEN,name_fs code from public.ent_company where id=@companyId and is_delete='f'", new { companyId })).FirstOrDefault();
             }, new Random().Next(5, 10));
         }
 
@@ -313,7 +313,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         {
             if (companyId == null) return "-";
 
-            string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName:{companyId}";
+            string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName{(isGetCN ? "" : "En")}:{companyId}";
             return await _memoryCache.GetOrCreateAsync(key, async c =>
             {
                 var company = await GetCompanyInfoAsync(companyId.Value);
@@ -494,7 +494,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
             }
             else
             {
-                config.TryGetValue(request.DataType, out tables);
+                if (!config.TryGetValue(request.DataType, out tables)) throw new Exception("CMS:UserDataHandover:Config配置有误");
             }
             return tables;
         }

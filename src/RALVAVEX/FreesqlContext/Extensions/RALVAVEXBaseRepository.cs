@@ -124,7 +124,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
     {
       // 0 means no signed-in user. Callers such as GetDataPermissionCompanyIdsAsync stop at 0
       // without any lookup.
-      if (_httpContextAccessor.HttpContext?.User?.Identity?.IsAuthenticated == false)
+      if (_httpContextAccessor.HttpContext?.User?.Identity?.IsAuthenticated != true)
       {
         return 0;
       }
@@ -200,13 +200,13 @@ namespace RALVAVEX.FreesqlContext.Extensions
       // Null, zero and negative ids all map to "-", which is the placeholder the name helpers
       // return for "unknown".
       if (!uid.HasValue || uid.Value < 1) return "-";
-      string key = ($"MemoryCache:User:{uid}");
-      // The entry is keyed by uid only and stays in the process memory cache, including a "-"
+      string key = ($"MemoryCache:User{(isGetCN ? "" : "En")}:{uid}");
+      // The entry is keyed by uid and language and stays in the process memory cache, including a "-"
       // result for a uid not found.
       return await _memoryCache.GetOrCreateAsync(key, async key =>
       {
         var user = (await GetUserListAsync()).FirstOrDefault(c => c.Uid == uid);
-        return (isGetCN ? user?.UserName : user?.UserName) ?? "-";
+        return (isGetCN ? user?.UserName : user?.NameEN) ?? "-";
       });
 
     }
@@ -255,7 +255,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       string cacheKey = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyInfo:{companyId}");
       return await _cacheManager.GetAsync(cacheKey, async () =>
       {
-        return (await _fsql.Ado.QueryAsync<CompanyInfoServiceModel>("select id  CompanyId ,name_cn nameCN,name_fs NameCNFS,name_fs NameENFS, name_en nameEN,name_fs code from public.ent_company where id=@companyId and is_delete='f'", new { companyId })).FirstOrDefault();
+        return (await _fsql.Ado.QueryAsync<CompanyInfoServiceModel>("select id  CompanyId ,name_cn nameCN,name_fs NameCNFS,name_en NameENFS, name_en nameEN,name_fs code from public.ent_company where id=@companyId and is_delete='f'", new { companyId })).FirstOrDefault();
       }, new Random().Next(5, 10), "", false);
     }
 
@@ -329,7 +329,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       {
         return "-";
       }
-      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName:{companyId}");
+      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName{(isGetCN ? "" : "En")}:{companyId}");
       return await _memoryCache.GetOrCreateAsync(key, async (c) =>
       {
 
@@ -539,9 +539,8 @@ namespace RALVAVEX.FreesqlContext.Extensions
       }
       else
       {
-        // When the key is absent, TryGetValue sets tables to null, and that null is returned to
-        // the caller.
-        tableInfo.TryGetValue(request.DataType, out tables);
+        // A data type that is not a key is a configuration error, like a missing setting.
+        if (!tableInfo.TryGetValue(request.DataType, out tables)) throw new Exception("CMS:UserDataHandover:Config配置有误");
       }
 
       return tables;
