@@ -100,7 +100,7 @@ namespace Security.Tests
                 JsonConvert.SerializeObject(new AuthUser { DataPermissionCompanyIds = new List<long> { 77 } }));
 
             Assert.Equal(new long[] { 77 }, (await waiting).DataPermissionCompanyIds);
-            Assert.False(await TestHost.Redis.KeyExistsAsync("Counter:AuthUser:4:UserId_3"));
+            Assert.True(await TestHost.Redis.KeyExistsAsync("Counter:AuthUser:4:UserId_3"));
         }
 
         [Fact]

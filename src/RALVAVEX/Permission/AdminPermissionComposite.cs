@@ -360,10 +360,9 @@ namespace RALVAVEX.Permission
                 // 清理计数器
                 try
                 {
-                    // Every caller, waiters included, removes the counter when it finishes, so a
-                    // waiter finishing early can reset it while the first caller is still
-                    // refreshing.
-                    _cacheManger.Remove(counterKey);
+                    // Only the first caller removes the counter; a waiter leaves it to the first
+                    // caller or to its expiry, so later requests keep waiting while the refresh runs.
+                    if (counterValue <= 1) _cacheManger.Remove(counterKey);
                     _logger.LogDebug("计数器清理完成，CounterKey: {CounterKey}", counterKey);
                 }
                 catch (Exception cleanupEx)
