@@ -31,7 +31,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         static DataPermissionDefaultRepository()
         {
             CurrentTableDataPermission = -1;
-            _configuration = EngineContext.Current.Resolve<Microsoft.Extensions.Configuration.IConfiguration>()!;
+            _configuration = EngineContext.Current.Resolve<IConfiguration>()!;
             var t = typeof(TPermissionEntity);
             //权限表
             _permissionInfo = PermissionHelper.GetEntityTypeInfo(t);
@@ -62,7 +62,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         public DataPermissionDefaultRepository(IFreeSql fsql, UnitOfWorkManager uowManger) : base(fsql, uowManger)
         {
             _permissionService = EngineContext.Current.Resolve<IOHLPermissionService>()!;
-            _configuration = EngineContext.Current.Resolve<Microsoft.Extensions.Configuration.IConfiguration>()!;
+            _configuration = EngineContext.Current.Resolve<IConfiguration>()!;
             _fsql = fsql;
         }
 
@@ -158,7 +158,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
                 var n = await _fsql.Insert<TPermissionEntity>(permissionList).ExecuteAffrowsAsync();
                 //保存分组权限
                 await SaveGroupPermissionAsync(businessId, currUserId);
-                Serilog.Log.ForContext("uidInfos", uidInfos, true).Information($"增加数据权增加行数{n} {_permissionInfo.TableName} {string.Join(',', permissionList.Select(a => a.Auid))} 创建人{currUserId}");
+                Log.ForContext("uidInfos", uidInfos, true).Information($"增加数据权增加行数{n} {_permissionInfo.TableName} {string.Join(',', permissionList.Select(a => a.Auid))} 创建人{currUserId}");
                 return true;
             }
             catch (Exception e)

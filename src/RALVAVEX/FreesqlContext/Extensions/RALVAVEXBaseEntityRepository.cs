@@ -2,11 +2,20 @@ using FreeSql;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json;
 using RALVAVEX.Cache;
+using RALVAVEX.Core.Infrastructure;
+using RALVAVEX.DTO.Models;
+using RALVAVEX.DTO.Models.ServiceModel;
+using RALVAVEX.Permission.Models;
+using RALVAVEX.Permission.Proxy;
 using RALVAVEX.Utility.Extenisons;
 using RALVAVEX.Web.Core;
+using RALVAVEX.Web.Core.Permission;
+using Serilog;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
@@ -18,24 +27,24 @@ namespace RALVAVEX.FreesqlContext.Extensions
        where TEntity : BaseEntity
     {
         private readonly IFreeSql _fsql;
-        private readonly RALVAVEX.Cache.ICacheManager _cacheManager;
-        private readonly RALVAVEX.Permission.Proxy.IAdminPermissionProxy _adminPermissionProxy;
+        private readonly ICacheManager _cacheManager;
+        private readonly IAdminPermissionProxy _adminPermissionProxy;
         private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly RALVAVEX.Web.Core.Permission.IOHLPermissionService _permissionService;
-        private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
+        private readonly IOHLPermissionService _permissionService;
+        private readonly IConfiguration _configuration;
         private readonly IMemoryCache _memoryCache;
         protected RALVAVEXBaseEntityRepository(IFreeSql fsql, UnitOfWorkManager uowManger
             ) : base(fsql, uowManger)
         {
             _fsql = fsql;
-            _cacheManager = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Cache.ICacheManager>();
-            _configuration = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<Microsoft.Extensions.Configuration.IConfiguration>();
-            _adminPermissionProxy = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Permission.Proxy.IAdminPermissionProxy>();
-            _httpContextAccessor = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IHttpContextAccessor>();
-            _permissionService = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<RALVAVEX.Web.Core.Permission.IOHLPermissionService>();
-            _memoryCache = RALVAVEX.Core.Infrastructure.EngineContext.Current.Resolve<IMemoryCache>();
+            _cacheManager = EngineContext.Current.Resolve<ICacheManager>();
+            _configuration = EngineContext.Current.Resolve<IConfiguration>();
+            _adminPermissionProxy = EngineContext.Current.Resolve<IAdminPermissionProxy>();
+            _httpContextAccessor = EngineContext.Current.Resolve<IHttpContextAccessor>();
+            _permissionService = EngineContext.Current.Resolve<IOHLPermissionService>();
+            _memoryCache = EngineContext.Current.Resolve<IMemoryCache>();
         }
-        public async Task<bool> UpdateColumnsAsync(object setDto, System.Linq.Expressions.Expression<Func<TEntity, bool>> expression)
+        public async Task<bool> UpdateColumnsAsync(object setDto, Expression<Func<TEntity, bool>> expression)
         {
             if (expression == null)
             {
@@ -46,7 +55,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
                 .IgnoreColumns(c => new { c.CreatedAt, c.CreatedBy })
                 .Where(expression).ExecuteAffrowsAsync() > 0;
         }
-        public async Task<bool> UpdateColumnsAsync(System.Linq.Expressions.Expression<Func<TEntity, object>> column, System.Linq.Expressions.Expression<Func<TEntity, bool>> expression)
+        public async Task<bool> UpdateColumnsAsync(Expression<Func<TEntity, object>> column, Expression<Func<TEntity, bool>> expression)
         {
             if (expression == null)
             {
@@ -59,7 +68,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         }
         public async Task<bool> UpdateAsync(TEntity entity)
         {
-            if(entity == null || (entity != null && (entity as BaseEntity).Id==0)) return false;
+            if (entity == null || entity.Id == 0) return false;
             return await _fsql.Update<TEntity>().SetSource(entity)
                 .IgnoreColumns(c => new { c.CreatedAt, c.CreatedBy })
                 .ExecuteAffrowsAsync() > 0;
@@ -71,7 +80,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
                 return false;
             }
 
-            entitys = entitys.Where(r => (r as BaseEntity).Id > 0).ToList();
+            entitys = entitys.Where(r => r.Id > 0).ToList();
 
             if (!entitys.HasValue())
             {
@@ -82,13 +91,13 @@ namespace RALVAVEX.FreesqlContext.Extensions
                 .IgnoreColumns(c => new { c.CreatedAt, c.CreatedBy })
                 .ExecuteAffrowsAsync() > 0;
         }
-        public async Task<bool> DeleteByExpressionAsync(System.Linq.Expressions.Expression<Func<TEntity, bool>> expression, long deletedBy = 0)
+        public async Task<bool> DeleteByExpressionAsync(Expression<Func<TEntity, bool>> expression, long deletedBy = 0)
         {
             return await UpdateColumnsAsync(c => new { IsDeleted = true, DeletedBy = deletedBy, DeletedAt = DateTime.Now }, expression);
         }
         public async Task<List<TResult>> GetExpressionListAsync<TResult>(
-          System.Linq.Expressions.Expression<Func<TEntity, bool>> expression,
-          System.Linq.Expressions.Expression<Func<TEntity, TResult>> column)
+          Expression<Func<TEntity, bool>> expression,
+          Expression<Func<TEntity, TResult>> column)
         {
             if (expression == null)
             {
@@ -98,21 +107,21 @@ namespace RALVAVEX.FreesqlContext.Extensions
             return await _fsql.Select<TEntity>().Where(expression)
                 .ToListAsync(column);
         }
-        public async Task<TResult> GetExpressionFirstAsync<TResult>(System.Linq.Expressions.Expression<Func<TEntity, bool>> expression,
-          System.Linq.Expressions.Expression<Func<TEntity, TResult>> column)
+        public async Task<TResult> GetExpressionFirstAsync<TResult>(Expression<Func<TEntity, bool>> expression,
+          Expression<Func<TEntity, TResult>> column)
         {
             if (expression == null) return default(TResult);
             return await _fsql.Select<TEntity>().Where(expression)
                 .FirstAsync(column);
         }
 
-        private static readonly RALVAVEX.Utility.Extenisons.AsyncTimerCache<List<RALVAVEX.DTO.Models.ServiceModel.AdminUserServiceModel>> _userDict = new RALVAVEX.Utility.Extenisons.AsyncTimerCache<List<RALVAVEX.DTO.Models.ServiceModel.AdminUserServiceModel>>();
-        public async Task<List<RALVAVEX.DTO.Models.ServiceModel.AdminUserServiceModel>> GetUserListAsync()
+        private static readonly AsyncTimerCache<List<AdminUserServiceModel>> _userDict = new AsyncTimerCache<List<AdminUserServiceModel>>();
+        public async Task<List<AdminUserServiceModel>> GetUserListAsync()
         {
             var key = "CMS:RALVAVEXUserBaseRepository:NewAllUserList";
             return await _cacheManager.GetAsync(key, () =>
             {
-                return _fsql.Ado.QueryAsync<RALVAVEX.DTO.Models.ServiceModel.AdminUserServiceModel>(
+                return _fsql.Ado.QueryAsync<AdminUserServiceModel>(
                         "select uid Uid,username UserName, name_cn nameCN, name_en nameEN,emp_id EmpId from  public.admin_user ");
             }, new Random().Next(5, 10));
         }
@@ -137,9 +146,9 @@ namespace RALVAVEX.FreesqlContext.Extensions
             long uid = auid ?? GetCurrUserId();
             if (uid == 0) return new List<long>();
 
-            var systemType = RALVAVEX.DTO.Models.LoginUserTypeEnum.CMSAdmin;
+            var systemType = LoginUserTypeEnum.CMSAdmin;
             string authKey = $"Authorize:AllSystem:AuthUser:{(int)systemType}:UserId_{uid}";
-            RALVAVEX.DTO.Models.AuthUser authUser = await _cacheManager.GetAsync<RALVAVEX.DTO.Models.AuthUser>(authKey);
+            AuthUser authUser = await _cacheManager.GetAsync<AuthUser>(authKey);
             if (authUser == null)
             {
                 authUser = await _adminPermissionProxy.RefreshAuthUserCache(uid, systemType);
@@ -153,15 +162,15 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="uids"></param>
         /// <returns></returns>
-        public async Task<List<RALVAVEX.DTO.Models.DataPermissionUserResponse>> GetUserListAsync(params long[] uids)
+        public async Task<List<DataPermissionUserResponse>> GetUserListAsync(params long[] uids)
         {
             if (uids == null || uids.Any() != true)
             {
-                return new List<RALVAVEX.DTO.Models.DataPermissionUserResponse>();
+                return new List<DataPermissionUserResponse>();
             }
             string sql = @"SELECT  uid Auid, org_id GroupId,  department_id DepartmentId, institution_company_id CompanyId,position PositionId, position_category PositionCategory
                 from    public.admin_user    where  uid in @uids;";
-            return await _fsql.Ado.QueryAsync<RALVAVEX.DTO.Models.DataPermissionUserResponse>(sql, new { uids = uids });
+            return await _fsql.Ado.QueryAsync<DataPermissionUserResponse>(sql, new { uids });
         }
 
         /// <summary>
@@ -169,15 +178,15 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="uids"></param>
         /// <returns></returns>
-        public async Task<List<RALVAVEX.DTO.Models.DataPermissionUserResponse>> GetNotLeaveOfficeUsersAsync(params long[] uids)
+        public async Task<List<DataPermissionUserResponse>> GetNotLeaveOfficeUsersAsync(params long[] uids)
         {
             if (uids == null || uids.Any() != true)
             {
-                return new List<RALVAVEX.DTO.Models.DataPermissionUserResponse>();
+                return new List<DataPermissionUserResponse>();
             }
             string sql = @"SELECT  uid Auid, a.org_id GroupId,  a.department_id DepartmentId, a.institution_company_id CompanyId,a.position PositionId, a.position_category PositionCategory
                 from    public.admin_user a left join emp.emp_employee b on a.emp_id=b.id   where (b.is_leave_office='f' or b.is_leave_office is null ) and a.uid in @uids";
-            return await _fsql.Ado.QueryAsync<RALVAVEX.DTO.Models.DataPermissionUserResponse>(sql, new { uids = uids });
+            return await _fsql.Ado.QueryAsync<DataPermissionUserResponse>(sql, new { uids });
         }
         /// <summary>
         /// 根据用户ID获取后台用户姓名
@@ -193,8 +202,8 @@ namespace RALVAVEX.FreesqlContext.Extensions
             return await _memoryCache.GetOrCreateAsync(key, async key =>
             {
                 var users = await GetUserListAsync();
-                var allUsers = users.FirstOrDefault(c => c.Uid == uid);
-                return (isGetCN ? allUsers?.UserName : allUsers?.NameEN) ?? "-";
+                var user = users.FirstOrDefault(c => c.Uid == uid);
+                return (isGetCN ? user?.UserName : user?.NameEN) ?? "-";
             });
         }
 
@@ -225,11 +234,11 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="uids"></param>
         /// <returns></returns>
-        protected async Task<List<RALVAVEX.DTO.Models.ServiceModel.AdminUserServiceModel>> GetAdminUserAsync(params long[] uids)
+        protected async Task<List<AdminUserServiceModel>> GetAdminUserAsync(params long[] uids)
         {
             if (uids == null || uids.Any() != true)
             {
-                return new List<RALVAVEX.DTO.Models.ServiceModel.AdminUserServiceModel>();
+                return new List<AdminUserServiceModel>();
             }
             var users = await GetUserListAsync();
             return users.Where(c => uids.Contains(c.Uid)).ToList();
@@ -240,7 +249,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="companyId"></param>
         /// <returns></returns>
-        protected async Task<RALVAVEX.DTO.Models.ServiceModel.CompanyInfoServiceModel> GetCompanyInfoAsync(long companyId)
+        protected async Task<CompanyInfoServiceModel> GetCompanyInfoAsync(long companyId)
         {
             if (companyId <= 0) return null;
 
@@ -248,14 +257,14 @@ namespace RALVAVEX.FreesqlContext.Extensions
             return await _cacheManager.GetAsync(key, async () =>
             {
                 return (await _fsql.Ado
-                            .QueryAsync<RALVAVEX.DTO.Models.ServiceModel.CompanyInfoServiceModel>("select id  CompanyId ,name_cn nameCN,name_fs NameCNFS,name_en NameENFS, name_en nameEN,name_fs code from public.ent_company where id=@companyId and is_delete='f'", new { companyId })).FirstOrDefault();
+                            .QueryAsync<CompanyInfoServiceModel>("select id  CompanyId ,name_cn nameCN,name_fs NameCNFS,name_en NameENFS, name_en nameEN,name_fs code from public.ent_company where id=@companyId and is_delete='f'", new { companyId })).FirstOrDefault();
             }, new Random().Next(5, 10));
         }
 
 
-        protected async Task<List<RALVAVEX.DTO.Models.ServiceModel.CompanyInfoServiceModel>> GetCompanyInfoAsync(params long[] companyIds)
+        protected async Task<List<CompanyInfoServiceModel>> GetCompanyInfoAsync(params long[] companyIds)
         {
-            var result = new List<RALVAVEX.DTO.Models.ServiceModel.CompanyInfoServiceModel>();
+            var result = new List<CompanyInfoServiceModel>();
             if (companyIds == null || companyIds.Length == 0) return result;
             companyIds = companyIds.Distinct().ToArray();
             foreach (var companyId in companyIds)
@@ -274,7 +283,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="warehouseId"></param>
         /// <returns></returns>
-        protected async Task<RALVAVEX.DTO.Models.ServiceModel.RALVAVEXWarehouseServiceModel> GetWarehouseInfoAsync(long warehouseId)
+        protected async Task<RALVAVEXWarehouseServiceModel> GetWarehouseInfoAsync(long warehouseId)
         {
             if (warehouseId <= 0) return null;
             var key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseInfo:{warehouseId}";
@@ -285,7 +294,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
                     var sql = @"SELECT id WarehouseId, code WarehouseCode,name WarehouseName, country_code WarehouseCountryCode, full_address FullAddress,warehouse_type WarehouseType
                         from  public.cfg_warehouse where id =@warehouseId and  is_delete='f'";
 
-                    return (await _fsql.Ado.QueryAsync<RALVAVEX.DTO.Models.ServiceModel.RALVAVEXWarehouseServiceModel>(sql, new { warehouseId })).FirstOrDefault();
+                    return (await _fsql.Ado.QueryAsync<RALVAVEXWarehouseServiceModel>(sql, new { warehouseId })).FirstOrDefault();
                 }, new Random().Next(5, 10));
             });
         }
@@ -295,9 +304,9 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="warehouseIdList"></param>
         /// <returns></returns>
-        protected async Task<List<RALVAVEX.DTO.Models.ServiceModel.RALVAVEXWarehouseServiceModel>> GetWarehouseInfoAsync(List<long> warehouseIdList)
+        protected async Task<List<RALVAVEXWarehouseServiceModel>> GetWarehouseInfoAsync(List<long> warehouseIdList)
         {
-            var result = new List<RALVAVEX.DTO.Models.ServiceModel.RALVAVEXWarehouseServiceModel>();
+            var result = new List<RALVAVEXWarehouseServiceModel>();
             if (warehouseIdList == null || warehouseIdList.Count <= 0) return result;
             foreach (var warehouseId in warehouseIdList)
             {
@@ -376,9 +385,9 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public async Task<bool> CopyDarDataFromUserAsync(RALVAVEX.Permission.Models.DarAuthUserDataHandoverRequest request)
+        public async Task<bool> CopyDarDataFromUserAsync(DarAuthUserDataHandoverRequest request)
         {
-            var user = await _permissionService.GetCurrentUserInfoAsync(request.NewAuid, RALVAVEX.DTO.Models.LoginUserTypeEnum.CMSAdmin);
+            var user = await _permissionService.GetCurrentUserInfoAsync(request.NewAuid, LoginUserTypeEnum.CMSAdmin);
             if (user == null || user.DataPermissionUser == null)
             {
                 return false;
@@ -393,14 +402,14 @@ namespace RALVAVEX.FreesqlContext.Extensions
                 var dataTable = await _fsql.Ado.ExecuteDataTableAsync($"select * from {table} where 1=2 and is_delete='f' ");
 
                 sb.Append($"insert into {table}(");
-                foreach (System.Data.DataColumn column in dataTable.Columns)
+                foreach (DataColumn column in dataTable.Columns)
                 {
                     if (column.ColumnName.ToLower() == "id") continue;
                     sb.Append($"{column.ColumnName},");
                 }
                 sb.Remove(sb.Length - 1, 1);
                 sb.Append($") select ");
-                foreach (System.Data.DataColumn column in dataTable.Columns)
+                foreach (DataColumn column in dataTable.Columns)
                 {
                     switch (column.ColumnName.ToLower())
                     {
@@ -444,7 +453,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
             }
 
             var result = await _fsql.Ado.ExecuteNonQueryAsync(sb.ToString());
-            Serilog.Log.ForContext("request", request, true).ForContext("sql", sb.ToString()).Warning($"权限继承新增->来源UID:{request.Auid}-继承给:{request.NewAuid}数据范围:{request.DataStart.Date:yyyy-MM-dd 00:00:00}-{request.DataEnd:yyyy-MM-dd 23:59:59} 返回:{result}");
+            Log.ForContext("request", request, true).ForContext("sql", sb.ToString()).Warning($"权限继承新增->来源UID:{request.Auid}-继承给:{request.NewAuid}数据范围:{request.DataStart.Date:yyyy-MM-dd 00:00:00}-{request.DataEnd:yyyy-MM-dd 23:59:59} 返回:{result}");
             return true;
         }
 
@@ -453,7 +462,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public async Task<bool> DeleteDarDataFromUserAsync(RALVAVEX.Permission.Models.DarAuthUserDataHandoverRequest request)
+        public async Task<bool> DeleteDarDataFromUserAsync(DarAuthUserDataHandoverRequest request)
         {
             var tables = GetDarDataTablesByRequest(request);
 
@@ -466,11 +475,11 @@ namespace RALVAVEX.FreesqlContext.Extensions
             }
 
             var result = await _fsql.Ado.ExecuteNonQueryAsync(sql.ToString());
-            Serilog.Log.ForContext("request", request, true).ForContext("sql", sql.ToString()).Warning($"权限继承删除->来源UID:{request.Auid}-继承给:{request.NewAuid}数据范围:{request.DataStart.Date:yyyy-MM-dd 00:00:00}-{request.DataEnd:yyyy-MM-dd 23:59:59} 返回:{result}");
+            Log.ForContext("request", request, true).ForContext("sql", sql.ToString()).Warning($"权限继承删除->来源UID:{request.Auid}-继承给:{request.NewAuid}数据范围:{request.DataStart.Date:yyyy-MM-dd 00:00:00}-{request.DataEnd:yyyy-MM-dd 23:59:59} 返回:{result}");
             return true;
         }
 
-        private List<string> GetDarDataTablesByRequest(RALVAVEX.Permission.Models.DarAuthUserDataHandoverRequest request)
+        private List<string> GetDarDataTablesByRequest(DarAuthUserDataHandoverRequest request)
         {
             var configStr = _configuration.GetValue<string>("CMS:UserDataHandover:Config");
             if (configStr == null)
@@ -478,7 +487,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
                 throw new Exception("未配置CMS:UserDataHandover:Config");
             }
             // 创建对象
-            Dictionary<int, List<string>> config = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<int, List<string>>>(configStr);
+            Dictionary<int, List<string>> config = JsonConvert.DeserializeObject<Dictionary<int, List<string>>>(configStr);
             if (config == null)
             {
                 throw new Exception("CMS:UserDataHandover:Config配置有误");
