@@ -90,12 +90,6 @@ namespace FreeSql
             AuthUser userInfo = null;
             try
             {
-                string originTableName = mapping.PermissionCode;
-                string destTableName = mapping.DestTableName;
-                string destFieldName = mapping.DestFieldName;
-                string originTableAlias = mapping.OriginTableAlias;
-                string originField = mapping.OriginField;
-                DataPermissionTypeEnum permType = mapping.PermissionType;
                 userInfo = GetAuthUserInfo(premissionUid);
                 if (userInfo is null)
                 {
@@ -443,7 +437,7 @@ namespace FreeSql
                 }
             }
 
-            return new ValueTuple<string, long>(fieldName, fieldValue);
+            return (fieldName, fieldValue);
         }
 
 

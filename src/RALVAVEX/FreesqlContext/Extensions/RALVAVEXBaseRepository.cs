@@ -157,7 +157,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       {
         authUser = await _adminPermissionProxy.RefreshAuthUserCache(uid, systemType);
       }
-      return authUser.DataPermissionCompanyIds; ;
+      return authUser.DataPermissionCompanyIds;
     }
     /// <summary>
     /// 获取用户数据
@@ -200,7 +200,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       // Null, zero and negative ids all map to "-", which is the placeholder the name helpers
       // return for "unknown".
       if (!uid.HasValue || uid.Value < 1) return "-";
-      string key = ($"MemoryCache:User{(isGetCN ? "" : "En")}:{uid}");
+      string key = $"MemoryCache:User{(isGetCN ? "" : "En")}:{uid}";
       // The entry is keyed by uid and language and stays in the process memory cache, including a "-"
       // result for a uid not found.
       return await _memoryCache.GetOrCreateAsync(key, async key =>
@@ -252,7 +252,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       {
         return null;
       }
-      string cacheKey = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyInfo:{companyId}");
+      string cacheKey = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyInfo:{companyId}";
       return await _cacheManager.GetAsync(cacheKey, async () =>
       {
         return (await _fsql.Ado.QueryAsync<CompanyInfoServiceModel>("select id  CompanyId ,name_cn nameCN,name_fs NameCNFS,name_en NameENFS, name_en nameEN,name_fs code from public.ent_company where id=@companyId and is_delete='f'", new { companyId })).FirstOrDefault();
@@ -289,7 +289,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       {
         return null;
       }
-      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseInfo:{warehouseId}");
+      string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseInfo:{warehouseId}";
       // Two cache layers share one key. The process memory cache is checked first, then the shared
       // cache manager, and only then the database.
       return await _memoryCache.GetOrCreateAsync(key, async entry =>
@@ -329,7 +329,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
       {
         return "-";
       }
-      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName{(isGetCN ? "" : "En")}:{companyId}");
+      string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName{(isGetCN ? "" : "En")}:{companyId}";
       return await _memoryCache.GetOrCreateAsync(key, async (c) =>
       {
 
@@ -340,7 +340,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
     protected async Task<string> GetWarehouseCodeAsync(long? warehouseId)
     {
       if (!warehouseId.HasValue || warehouseId.Value <= 0) return "-";
-      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseCode:{warehouseId}");
+      string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseCode:{warehouseId}";
       return await _memoryCache.GetOrCreateAsync(key, async c =>
       {
         var warehouseInfo = await GetWarehouseInfoAsync(warehouseId.Value);
@@ -351,7 +351,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
     protected async Task<string> GetWarehouseCountryCodeAsync(long? warehouseId)
     {
       if (!warehouseId.HasValue || warehouseId.Value <= 0) return "-";
-      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseCountryCode:{warehouseId}");
+      string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseCountryCode:{warehouseId}";
       return await _memoryCache.GetOrCreateAsync(key, async c =>
       {
         var warehouseInfo = await GetWarehouseInfoAsync(warehouseId.Value);
@@ -361,7 +361,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
     protected async Task<string> GetWarehouseNameAsync(long? warehouseId)
     {
       if (!warehouseId.HasValue || warehouseId.Value <= 0) return "-";
-      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseName:{warehouseId}");
+      string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseName:{warehouseId}";
       return await _memoryCache.GetOrCreateAsync(key, async c =>
       {
         var warehouseInfo = await GetWarehouseInfoAsync(warehouseId.Value);
@@ -373,7 +373,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
     protected async Task<string> GetWarehouseGridCodeAsync(long? gridId)
     {
       if (!gridId.HasValue || gridId.Value <= 0) return "-";
-      string key = ($"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseGridCode:{gridId}");
+      string key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseGridCode:{gridId}";
       return await _memoryCache.GetOrCreateAsync(key, async c =>
       {
         // The tuple is filled by column position, so id must stay first and code second in the
@@ -398,7 +398,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
     {
       // Group, department, position and company values written into the copied rows come from the
       // successor's data-permission profile. Without that profile nothing is copied.
-      var user = (await _permissionService.GetCurrentUserInfoAsync(request.NewAuid, LoginUserTypeEnum.CMS));
+      var user = await _permissionService.GetCurrentUserInfoAsync(request.NewAuid, LoginUserTypeEnum.CMS);
       if (user == null || user.DataPermissionUser == null)
       {
         return false;
@@ -524,7 +524,7 @@ namespace RALVAVEX.FreesqlContext.Extensions
         throw new Exception("未配置CMS:UserDataHandover:Config");
       }
 
-      var tableInfo = JsonConvert.DeserializeObject<Dictionary<int, List<string>>>(json!);
+      var tableInfo = JsonConvert.DeserializeObject<Dictionary<int, List<string>>>(json);
       if (tableInfo == null)
       {
         throw new Exception("CMS:UserDataHandover:Config配置有误");
