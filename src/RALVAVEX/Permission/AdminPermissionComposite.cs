@@ -75,12 +75,12 @@ namespace RALVAVEX.Permission
                 return LoginUserTypeEnum.Family;
             }
 
-            var claims = _httpContextAccessor.HttpContext.User.Identity.GetClaimValue<int>("UserType");
-            if(claims==(int)LoginUserTypeEnum.None)
+            var userType = _httpContextAccessor.HttpContext.User.Identity.GetClaimValue<int>("UserType");
+            if(userType==(int)LoginUserTypeEnum.None)
             {
                 return LoginUserTypeEnum.Family;
             }
-            return (LoginUserTypeEnum)claims;
+            return (LoginUserTypeEnum)userType;
         }
 
         /// <summary>

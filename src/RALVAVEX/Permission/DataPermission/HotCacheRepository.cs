@@ -73,17 +73,17 @@ namespace RALVAVEX.Permission.DataPermission
 ",
                  new
                  {
-                     lastDate = lastDate
+                     lastDate
                  });
 
 
             foreach (var item in sql_query_res)
             {
                 //Order专属公司名称
-                var order_cache_company_nmae_key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName:{item.id}";
+                var order_cache_company_name_key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetCompanyName:{item.id}";
                 // Null names are stored as "-" so a cached entry always exists for every loaded id
                 // and readers need no null check.
-                _memoryCache.Set(order_cache_company_nmae_key, item.fs_name ?? "-");
+                _memoryCache.Set(order_cache_company_name_key, item.fs_name ?? "-");
             }
 
 
@@ -101,12 +101,12 @@ namespace RALVAVEX.Permission.DataPermission
                 var warehouse_cach_name_key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseName:{item.WarehouseId}";
                 _memoryCache.Set(warehouse_cach_name_key, item.warehouseName ?? "-");
 
-                var warehouse_cach_code_key_en = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseNameEn:{item.WarehouseId}";
-                _memoryCache.Set(warehouse_cach_code_key_en, item.warehouseNameEn ?? "-");
+                var warehouse_cach_name_key_en = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseNameEn:{item.WarehouseId}";
+                _memoryCache.Set(warehouse_cach_name_key_en, item.warehouseNameEn ?? "-");
 
 
-                var warehouse_cach_code_key_cc = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseCountryCode:{item.WarehouseId}";
-                _memoryCache.Set(warehouse_cach_code_key_cc, item.warehouseCountryCode ?? "-");
+                var warehouse_cach_country_code_key = $"OMS:MemoryCache:RALVAVEXUserBaseRepository:GetWarehouseCountryCode:{item.WarehouseId}";
+                _memoryCache.Set(warehouse_cach_country_code_key, item.warehouseCountryCode ?? "-");
             }
 
             // Only grids not flagged deleted are loaded; deleted grid ids get no cache entry.
@@ -135,7 +135,7 @@ namespace RALVAVEX.Permission.DataPermission
             // Deleted permission rows are excluded, so revoking a code takes effect once the
             // cached list expires.
             string sql = " select  code from public.auth_user_permission where uid=@uid and is_delete='f'";
-            return await _fsql.Ado.QueryAsync<string>(sql, new { uid = uid });
+            return await _fsql.Ado.QueryAsync<string>(sql, new { uid });
         }
 
 

@@ -46,7 +46,7 @@ namespace RALVAVEX.Permission.DataPermission
             #region 实体表
 
             //表名称
-            var tableName = entityAttr?.Name;
+            var tableName = entityAttr.Name;
 
 
             #endregion
@@ -59,8 +59,8 @@ namespace RALVAVEX.Permission.DataPermission
             // stays empty if none is marked and may be null if it has no Column name.
             foreach (var item in entityType.GetProperties())
             {
-                var prottr = item.GetCustomAttribute<DataPermissionMappingFieldAttribute>();
-                if (prottr != null && prottr.IsForeignKey)
+                var mappingFieldAttr = item.GetCustomAttribute<DataPermissionMappingFieldAttribute>();
+                if (mappingFieldAttr != null && mappingFieldAttr.IsForeignKey)
                 {
                     fieldName = (item.GetCustomAttributes(typeof(ColumnAttribute), false).SingleOrDefault() as ColumnAttribute)?.Name;
                     pro = item;
